@@ -16,7 +16,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 
-using static GalnoZo.JalveDor;
+using GalnoZo.JalveDor;
 
 namespace GalnoZo
 {

@@ -118,7 +118,7 @@ namespace GalnoZo
 
             // A result below 1 (0 or negative) counts as a mismatch and keeps the dialog open; 1
             // or more accepts the password.
-            int errcode = GalnoZo.midaRia.NodeManager.CheckKeystorePassword(System.Text.Encoding.UTF8.GetBytes(pwBox.Text));
+            int errcode = midaRia.NodeManager.CheckKeystorePassword(System.Text.Encoding.UTF8.GetBytes(pwBox.Text));
             if (errcode < 1)
             {
                 MessageBox.Show(this, "Passwords do not match. Please try again.");

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Tasks;
 using System.Security.RightsManagement;
 using System.Net.Http;
 using System.Diagnostics;

@@ -189,7 +189,7 @@ namespace midaRia
 
         private string m_LogFileBackupPath = "GameChain.log.bak";
         private string m_LogFilePath = "GameChain.log";
-        private ProcessExcuteType m_processExcuteType = ProcessExcuteType.NodeExcute;
+        private ProcessExcuteType m_processExcuteType = ProcessExcuteType.Default;
         private bool m_bLoadWindowComplete = false;
 
         private NODE_DLL_COMPARE m_nodeDllCompare = NODE_DLL_COMPARE.Equal;
@@ -554,7 +554,7 @@ namespace midaRia
                 string ApplicationKey;
                 string UserKeyForTest;
 
-                if (m_popupNoticeSource == PopupNoticeSource.Test)
+                if (m_popupNoticeSource == PopupNoticeSource.Dev)
                 {
                     INTERNAL_NAME = "midaRia";
                     BaseUri = "https://be-dev.notice.example";
@@ -1015,7 +1015,7 @@ namespace midaRia
                     m_get_latest_node_version_ns.SetLatestFName(this.GetChainStartPresetInfo().latestNodeVersionFName);
                     m_get_latest_node_version_ns.load_save_version();
                     m_get_latest_node_version_ns.DownloadNewNodeVersionInfo();
-                    if (m_get_latest_node_version_ns.LatestNodeVerionUpdateError != NODE_UPDATE_ERROR.NONE)
+                    if (m_get_latest_node_version_ns.LatestNodeVerionUpdateError != NODE_VERSION_UPDATE_ERROR.NO_ERROR)
                     {
                         m_CloseWindowForced = true;
                         Close();
@@ -1086,7 +1086,7 @@ namespace midaRia
                 m_get_latest_node_version.SetLatestFName(this.GetChainStartPresetInfo().latestNodeVersionFName);
                 m_get_latest_node_version.load_save_version();
                 m_get_latest_node_version.DownloadNewNodeVersionInfo();
-                if (m_get_latest_node_version.LatestNodeVerionUpdateError!= NODE_UPDATE_ERROR.NONE)
+                if (m_get_latest_node_version.LatestNodeVerionUpdateError!= NODE_VERSION_UPDATE_ERROR.NO_ERROR)
                 {
                     m_CloseWindowForced = true;
                     Close();
@@ -1095,7 +1095,7 @@ namespace midaRia
 
                 m_nodeDllCompare = m_get_latest_node_version.GetNodeDllCompare();
 
-                if (m_processExcuteType == ProcessExcuteType.NodeExcute)
+                if (m_processExcuteType == ProcessExcuteType.Default)
                 {
                     if (m_nodeDllCompare == NODE_DLL_COMPARE.Equal)
                     {
@@ -1161,7 +1161,7 @@ namespace midaRia
                 m_gameProcesCheckTimer.Tick += onGameProcessCheck;
                 m_gameProcesCheckTimer.Start();
 
-                if (m_processExcuteType == ProcessExcuteType.NodeExcute)
+                if (m_processExcuteType == ProcessExcuteType.Default)
                 {
                     m_nodeVersionUpdateTimer.Interval = TimeSpan.FromMinutes(2);
                     m_nodeVersionUpdateTimer.Tick += onNodeVersionUpdate;               
@@ -1366,7 +1366,7 @@ namespace midaRia
                 return;
             }
 
-            if (m_processExcuteType == ProcessExcuteType.NodeExcute)
+            if (m_processExcuteType == ProcessExcuteType.Default)
             {
                 if (m_node_version_update == true)
                 {
@@ -1398,7 +1398,7 @@ namespace midaRia
         private void onNodeVersionUpdate(object sender, EventArgs e)
         {
             m_get_latest_node_version.DownloadNewNodeVersionInfo();
-            if(m_get_latest_node_version.LatestNodeVerionUpdateError != NODE_UPDATE_ERROR.NONE)
+            if(m_get_latest_node_version.LatestNodeVerionUpdateError != NODE_VERSION_UPDATE_ERROR.NO_ERROR)
             {
                 return;
             }
@@ -1986,10 +1986,10 @@ namespace midaRia
                             }
                             else
                             {
-                                if (m_processExcuteType == ProcessExcuteType.NodeExcute)
+                                if (m_processExcuteType == ProcessExcuteType.Default)
                                 {
                                     this.m_get_latest_node_version.DownloadNewNodeVersionInfo();
-                                    if (this.m_get_latest_node_version.LatestNodeVerionUpdateError == NODE_UPDATE_ERROR.NONE)
+                                    if (this.m_get_latest_node_version.LatestNodeVerionUpdateError == NODE_VERSION_UPDATE_ERROR.NO_ERROR)
                                     {
                                         var node_state = m_get_latest_node_version.CompareSavedVersionAndDownloadVerssion();
                                         if (node_state != NODE_UPDATE_STATE.NO_UPDATE)
@@ -3204,7 +3204,7 @@ namespace midaRia
                 {
                     m_get_remain_tick = System.DateTime.Now.Ticks;
                 }
-                long wait_tick = m_remain_open_acount_confirm_second * 1000;
+                long wait_tick = m_remain_open_acount_confirm_second * TimeSpan.TicksPerSecond;
                 m_open_account_confirm_tick = m_get_remain_tick + wait_tick;               
             }
         }
