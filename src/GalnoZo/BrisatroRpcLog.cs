@@ -1,5 +1,6 @@
 /*
- * Sends usage events as JSON to a fixed log endpoint without making callers wait. Each Post_
+ * Sends usage events as JSON to the log endpoint that the settings name (by default the one written
+ * below) without making callers wait. Each Post_
  * method fills a BrisatroRpcLogData with the current Unix time in milliseconds, the event type
  * name, the host account where one is given, a writer of 0 and a restart flag. It then hands the
  * record to Post on a thread-pool task. The restart flag rests on one check made at construction:
@@ -52,7 +53,7 @@ namespace GalnoZo
     
     public class BrisatroRpcLog
     {
-        private const string rpc_url = @"https://event-log.example/log";
+        private readonly string rpc_url = AppSettings.Current.UsageEventUrl ?? @"https://event-log.example/log";
         private bool first_start_node = false;
         public BrisatroRpcLog() 
         {

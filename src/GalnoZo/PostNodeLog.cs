@@ -1,5 +1,6 @@
 /*
- * Uploads one log file to a fixed collection endpoint as a multipart form with a type field and
+ * Uploads one log file to the collection endpoint that the settings name (by default the one written
+ * below) as a multipart form with a type field and
  * the file's content, blocking the caller until the post ends. A missing file is skipped.
  */
 using System;
@@ -13,7 +14,7 @@ namespace GalnoZo
 {
     class PostNodeLog
     {
-        string request_url = "http://203.0.113.10:8080/fileupload";
+        string request_url = AppSettings.Current.NodeLogUploadUrl ?? "http://203.0.113.10:8080/fileupload";
         public PostNodeLog()
         {
         }
