@@ -34,7 +34,6 @@ namespace JalveDor
 
         public void Statrt()
         {
-            requestGuestsInfo();
             m_timer.Start();
         }
 
