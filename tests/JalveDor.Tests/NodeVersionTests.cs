@@ -8,6 +8,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using GalnoZo;
 using Gamechain;
 using Stubs;
@@ -91,7 +92,7 @@ namespace JalveDor.Tests
         }
 
         [Fact]
-        public void AutoUpdateFetchesTheNamedZipAndExtractsOnlyLcnode()
+        public async Task AutoUpdateFetchesTheNamedZipAndExtractsOnlyLcnode()
         {
             byte[] dll = Encoding.UTF8.GetBytes("new node library");
             MemoryStream zip = new MemoryStream();
@@ -114,7 +115,7 @@ namespace JalveDor.Tests
             Assert.Equal("60092", latest.NetworkID);
             Assert.NotEqual(latest.NodeHash, common.GetFileHash(common.lcnodeFile));
             common.DownloadClsss info = new common.DownloadClsss(latest.DownloadURL, Path.GetFullPath("download.temp"));
-            common.TaskDownLoad(info).Wait();
+            await common.TaskDownLoad(info);
             Assert.Null(info.exception);
             Directory.CreateDirectory("out");
             Assert.True(common.ExtractToDirectory(info.DestPath, "out", true, new[] { "lcnode.dll" }));
@@ -123,10 +124,10 @@ namespace JalveDor.Tests
         }
 
         [Fact]
-        public void AutoUpdateFailuresAndUnchangedSavedVersion()
+        public async Task AutoUpdateFailuresAndUnchangedSavedVersion()
         {
             common.DownloadClsss info = new common.DownloadClsss(host.Url + "/none.zip", Path.GetFullPath("download.temp"));
-            common.TaskDownLoad(info).Wait();
+            await common.TaskDownLoad(info);
             Assert.NotNull(info.exception);
             Assert.False(File.Exists(info.DestPath));
 

@@ -3,9 +3,11 @@
  * stand-in node, pumping LocusRpc.instance.process() as the app's timer does.
  */
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using GalnoZo;
@@ -45,25 +47,20 @@ namespace JalveDor.Tests
             m_node.Dispose();
         }
 
+        static readonly FieldInfo Calls = typeof(LocusRpc).GetField("m_calls", BindingFlags.NonPublic | BindingFlags.Instance);
+
         /// <summary>
-        /// Pumps until the node, having answered, has had nothing more to answer for 300 ms; at
-        /// most 5 s.
+        /// Pumps as the app's timer does until no query waits for its reply any more; at most 5 s.
         /// </summary>
-        void Pump()
+        static void Pump()
         {
             DateTime deadline = DateTime.Now.AddSeconds(5);
-            DateTime quiet = DateTime.Now.AddMilliseconds(300);
-            int answered = 0;
-            while (DateTime.Now < deadline && DateTime.Now < quiet)
+            do
             {
-                LocusRpc.instance.process();
-                if (answered == 0 || m_node.Answered != answered || m_node.Received != answered)
-                {
-                    answered = m_node.Answered;
-                    quiet = DateTime.Now.AddMilliseconds(300);
-                }
                 Thread.Sleep(5);
+                LocusRpc.instance.process();
             }
+            while (((ICollection)Calls.GetValue(LocusRpc.instance)).Count > 0 && DateTime.Now < deadline);
         }
 
         [Fact]

@@ -42,8 +42,8 @@ namespace Gamechain
 
         public const string lcnodeFile = "lcnode.dll";
 
-        public static string downloadUrl = string.Empty;
-        public static string downloadFileName = string.Empty;
+        internal static string downloadUrl = string.Empty;
+        internal static string downloadFileName = string.Empty;
         /// <summary>
         /// The saved version file and the one just downloaded, both named after the version file
         /// in the working directory.
