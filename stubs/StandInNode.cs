@@ -12,16 +12,14 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace Stubs
 {
-    public class StandInNode : IDisposable
+    public class StandInNode : StandInHttpServer
     {
         const int AccountSize = 42;
         const int HashSize = 32;
@@ -38,7 +36,6 @@ namespace Stubs
             }
         }
 
-        readonly HttpListener m_listener = new HttpListener();
         readonly object m_lock = new object();
         readonly Dictionary<string, List<JsonObject>> m_chains = new Dictionary<string, List<JsonObject>>();
         readonly Dictionary<string, JsonObject> m_inactiveTxs = new Dictionary<string, JsonObject>();
@@ -68,27 +65,8 @@ namespace Stubs
         /// </summary>
         public string Logs = "";
 
-        public string Url { get; }
         public int Received => Volatile.Read(ref m_received);
         public int Answered => Volatile.Read(ref m_answered);
-
-        public StandInNode()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            Url = "http://127.0.0.1:" + port;
-            m_listener.Prefixes.Add(Url + "/");
-            m_listener.Start();
-            Task.Run(Serve);
-        }
-
-        public void Dispose()
-        {
-            m_listener.Close();
-        }
 
         public void AddAccount(string account)
         {
@@ -152,24 +130,7 @@ namespace Stubs
             return chain;
         }
 
-        void Serve()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = m_listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                Task.Run(() => Answer(context));
-            }
-        }
-
-        void Answer(HttpListenerContext context)
+        protected override void Handle(HttpListenerContext context)
         {
             string body;
             using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
@@ -217,11 +178,7 @@ namespace Stubs
 
             try
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(reply.ToJsonString());
-                context.Response.ContentType = "application/json";
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                Reply(context.Response, 200, Encoding.UTF8.GetBytes(reply.ToJsonString()), "application/json");
             }
             catch (Exception)
             {

@@ -52,7 +52,7 @@ namespace JalveDor.Tests
         {
             using var service = new StandInNoticeService();
             string language = LanguageUtil.GetCurrentLanguage(false);
-            service.SetNotice("app", language, "n1", service.BaseUri + "/page/1");
+            service.SetNotice("app", language, "n1", service.Url + "/page/1");
 
             var ui = new RecordingContext();
             SynchronizationContext old = SynchronizationContext.Current;
@@ -60,7 +60,7 @@ namespace JalveDor.Tests
             NoticeChecker checker;
             try
             {
-                checker = new NoticeChecker(internalName, service.BaseUri, "app", "user", language, 20);
+                checker = new NoticeChecker(internalName, service.Url, "app", "user", language, 20);
             }
             finally
             {
@@ -72,16 +72,16 @@ namespace JalveDor.Tests
             while (ui.Posts == 0 && DateTime.UtcNow < deadline)
                 Thread.Sleep(20);
             var shown = Assert.IsType<NoticeChecker.Notice>(ui.Posted);
-            Assert.Equal(("n1", service.BaseUri + "/page/1"), (shown.Id, shown.Url));
+            Assert.Equal(("n1", service.Url + "/page/1"), (shown.Id, shown.Url));
             Assert.Null(checker.CheckForNewNotice());
             checker.Dispose();
             Assert.Equal(1, ui.Posts);
             Assert.Equal("n1", File.ReadAllText(idFile));
 
-            using var next = new NoticeChecker(internalName, service.BaseUri, "app", "user", language, 20);
+            using var next = new NoticeChecker(internalName, service.Url, "app", "user", language, 20);
             next.CheckSavedNoticeId();
             Assert.Null(next.CheckForNewNotice());
-            service.SetNotice("app", language, "n2", service.BaseUri + "/page/2");
+            service.SetNotice("app", language, "n2", service.Url + "/page/2");
             Assert.Equal("n2", next.CheckForNewNotice()?.Id);
             Assert.Equal("n2", File.ReadAllText(idFile));
         }
@@ -90,13 +90,13 @@ namespace JalveDor.Tests
         public void SilentOrDownServiceIsNoNotice()
         {
             var service = new StandInNoticeService();
-            service.SetNotice("app", "ko", "k1", service.BaseUri + "/page/k1");
-            using (var checker = new NoticeChecker(internalName, service.BaseUri, "app", "user", "en", 20))
+            service.SetNotice("app", "ko", "k1", service.Url + "/page/k1");
+            using (var checker = new NoticeChecker(internalName, service.Url, "app", "user", "en", 20))
             {
                 Assert.Null(checker.CheckForNewNotice());
             }
             service.Dispose();
-            using (var checker = new NoticeChecker(internalName, service.BaseUri, "app", "user", "ko", 20))
+            using (var checker = new NoticeChecker(internalName, service.Url, "app", "user", "ko", 20))
             {
                 Assert.Null(checker.CheckForNewNotice());
             }
