@@ -17,24 +17,10 @@ using Xunit;
 
 namespace JalveDor.Tests
 {
-    public class AccountMoveTests : IDisposable
+    public class AccountMoveTests : InTempDirectory
     {
         const string ExportJson = """{"GenerateHash":"g1","HostAccount":"H1","GuestAccounts":["G1","G2"]}""";
-        readonly string oldDirectory = Directory.GetCurrentDirectory();
-        readonly string dir = Path.Combine(Path.GetTempPath(), "move-tests-" + Guid.NewGuid().ToString("N"));
         int closed;
-
-        public AccountMoveTests()
-        {
-            Directory.CreateDirectory(dir);
-            Directory.SetCurrentDirectory(dir);
-        }
-
-        public void Dispose()
-        {
-            Directory.SetCurrentDirectory(oldDirectory);
-            Directory.Delete(dir, true);
-        }
 
         static BrisatroSubscribe Joined()
         {

@@ -15,29 +15,23 @@ using Xunit;
 
 namespace JalveDor.Tests
 {
-    public class NodeRpcTests : IDisposable
+    public class NodeRpcTests : InTempDirectory
     {
-        readonly string m_oldDirectory = Directory.GetCurrentDirectory();
         readonly string m_oldUrl = NodeManager.RPC_URL;
         readonly StandInNode m_node = new StandInNode();
 
         public NodeRpcTests()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(dir);
-            Directory.SetCurrentDirectory(dir);
             NodeManager.RPC_URL = m_node.Url;
             NodeManager.getInternalRpcResult(out _);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             NodeManager.CloseRpcMode();
             NodeManager.RPC_URL = m_oldUrl;
-            string dir = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(m_oldDirectory);
-            Directory.Delete(dir, true);
             m_node.Dispose();
+            base.Dispose();
         }
 
         static void WaitFor(Func<bool> done)

@@ -16,23 +16,14 @@ using Xunit;
 
 namespace JalveDor.Tests
 {
-    public class NodeVersionTests : IDisposable
+    public class NodeVersionTests : InTempDirectory
     {
-        readonly string oldDirectory = Environment.CurrentDirectory;
-        readonly string directory = Path.Combine(Path.GetTempPath(), "nodeversion-" + Guid.NewGuid().ToString("N"));
         readonly StandInWebHost host = new StandInWebHost();
 
-        public NodeVersionTests()
-        {
-            Directory.CreateDirectory(directory);
-            Environment.CurrentDirectory = directory;
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             host.Dispose();
-            Environment.CurrentDirectory = oldDirectory;
-            Directory.Delete(directory, true);
+            base.Dispose();
         }
 
         static string Md5(byte[] data)

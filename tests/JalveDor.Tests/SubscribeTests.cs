@@ -18,18 +18,14 @@ using Xunit;
 
 namespace JalveDor.Tests
 {
-    public class SubscribeTests : IDisposable
+    public class SubscribeTests : InTempDirectory
     {
         const string Account = "SA_TEST_ACCOUNT";
-        readonly string m_oldDirectory = Directory.GetCurrentDirectory();
         readonly string m_oldUrl = NodeManager.RPC_URL;
         readonly StandInNode m_node = new StandInNode();
 
         public SubscribeTests()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(dir);
-            Directory.SetCurrentDirectory(dir);
             NodeManager.RPC_URL = m_node.Url;
             NodeManager.getInternalRpcResult(out _);
             m_node.AddAccount(Account);
@@ -38,13 +34,11 @@ namespace JalveDor.Tests
             new LocusRpc();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             NodeManager.RPC_URL = m_oldUrl;
-            string dir = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(m_oldDirectory);
-            Directory.Delete(dir, true);
             m_node.Dispose();
+            base.Dispose();
         }
 
         static readonly FieldInfo Calls = typeof(LocusRpc).GetField("m_calls", BindingFlags.NonPublic | BindingFlags.Instance);

@@ -11,27 +11,22 @@ using Xunit;
 
 namespace JalveDor.Tests
 {
-    public class UsageLogTests : IDisposable
+    public class UsageLogTests : InTempDirectory
     {
-        readonly string oldDirectory = Environment.CurrentDirectory;
-        readonly string directory = Path.Combine(Path.GetTempPath(), "usagelog-" + Guid.NewGuid().ToString("N"));
         readonly StandInWebHost host = new StandInWebHost();
 
         public UsageLogTests()
         {
-            Directory.CreateDirectory(directory);
-            Environment.CurrentDirectory = directory;
             AppSettings.Current.UsageEventUrl = host.Url + "/log";
             AppSettings.Current.NodeLogUploadUrl = host.Url + "/fileupload";
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             AppSettings.Current.UsageEventUrl = null;
             AppSettings.Current.NodeLogUploadUrl = null;
             host.Dispose();
-            Environment.CurrentDirectory = oldDirectory;
-            Directory.Delete(directory, true);
+            base.Dispose();
         }
 
         JsonElement NextEvent(int count)

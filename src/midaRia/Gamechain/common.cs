@@ -79,7 +79,8 @@ namespace Gamechain
 
         /// <summary>
         /// Reads the whole reply first and writes DestPath only when it arrived, so a failed
-        /// download leaves no file behind and its error in info.exception.
+        /// download leaves no file behind and its error in info.exception. The awaits don't come
+        /// back to the caller's context, since the window waits on the task on its own thread.
         /// </summary>
         public static async Task TaskDownLoad(DownloadClsss info)
         {
@@ -87,8 +88,8 @@ namespace Gamechain
             {
                 using (HttpClient client = new HttpClient())
                 {
-                    byte[] data = await client.GetByteArrayAsync(info.URL);
-                    await File.WriteAllBytesAsync(info.DestPath, data);
+                    byte[] data = await client.GetByteArrayAsync(info.URL).ConfigureAwait(false);
+                    await File.WriteAllBytesAsync(info.DestPath, data).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
