@@ -5,6 +5,7 @@
  * little-endian) and then the data; records follow one another with no gap.
  */
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using midaRia;
 
@@ -52,28 +53,27 @@ namespace GalnoZo
 
         public void PollSubscribeTxData()
         {
+            poll(NodeManager.SynthGetGameData, m_pollCalBackTxData);
+        }
+
+        public void PollSubsribeMsg()
+        {
+            poll(NodeManager.SynthGetGameChat, m_pollCalBackMsgData);
+        }
+
+        /// <summary>
+        /// Asks the node library for its records and queues each one.
+        /// </summary>
+        private void poll(Func<IntPtr, int, int> getRecords, Queue<LocusSubscribeCallBackData> queue)
+        {
             IntPtr buffer = Marshal.AllocHGlobal(m_pollBufferSize);
-            int length = NodeManager.SynthGetGameData(buffer, m_pollBufferSize);
+            int length = getRecords(buffer, m_pollBufferSize);
             int offset = 0;
             while (offset < length)
             {
                 LocusSubscribeCallBackData data;
                 offset += m_subscribeStream.ReadSubscirbeTxData(out data, IntPtr.Add(buffer, offset));
-                m_pollCalBackTxData.Enqueue(data);
-            }
-            Marshal.FreeHGlobal(buffer);
-        }
-
-        public void PollSubsribeMsg()
-        {
-            IntPtr buffer = Marshal.AllocHGlobal(m_pollBufferSize);
-            int length = NodeManager.SynthGetGameChat(buffer, m_pollBufferSize);
-            int offset = 0;
-            while (offset < length)
-            {
-                LocusSubscribeCallBackData data;
-                offset += m_subscribeStream.ReadSubscirbeMsg(out data, IntPtr.Add(buffer, offset));
-                m_pollCalBackMsgData.Enqueue(data);
+                queue.Enqueue(data);
             }
             Marshal.FreeHGlobal(buffer);
         }
