@@ -99,10 +99,16 @@ namespace JalveDor.Tests
             host.Put("/versions.json", "{\"BuildTime\":\"testnet2-1\",\"NetworkID\":\"60092\",\"NodeHash\":\"" + Md5(dll)
                 + "\",\"DownloadURL\":\"" + host.Url + "/node.zip\"}");
             File.WriteAllText("lcnode.dll", "old node library");
+            // A game-chain preset's record, with a numeric BuildTime, is read as well.
+            host.Put("/latest_node_version.json", "{\"BuildTime\":1080,\"BaseTime\":300,\"NodeHash\":\"" + Md5(dll)
+                + "\",\"SynthAccounts\":[\"SA_G\"],\"DownloadURL\":\"" + host.Url + "/node.zip\"}");
+            common.SetDownloadInfo(host.Url, "latest_node_version.json");
+            Assert.True(LauncherFunction.IsUpdateNodeInfo(out common.NodeVersion game, false));
+            Assert.Equal(("1080", Md5(dll)), (game.BuildTime.ToString(), game.NodeHash));
             common.SetDownloadInfo(host.Url, "versions.json");
 
             Assert.True(LauncherFunction.IsUpdateNodeInfo(out common.NodeVersion latest, false));
-            Assert.Equal("testnet2-1", latest.BuildTime);
+            Assert.Equal("testnet2-1", latest.BuildTime.ToString());
             Assert.Equal("60092", latest.NetworkID);
             Assert.NotEqual(latest.NodeHash, common.GetFileHash(common.lcnodeFile));
             common.DownloadClsss info = new common.DownloadClsss(latest.DownloadURL, Path.GetFullPath("download.temp"));
@@ -134,7 +140,7 @@ namespace JalveDor.Tests
             Assert.True(LauncherFunction.IsUpdateNodeInfo(out latest, true));
             File.Copy(common.newNodeVersionFile, common.nodeVersionFile);
             Assert.False(LauncherFunction.IsUpdateNodeInfo(out latest, true));
-            Assert.Equal("b1", latest.BuildTime);
+            Assert.Equal("b1", latest.BuildTime.ToString());
             host.Put("/versions.json", "{\"BuildTime\":\"b2\",\"NetworkID\":\"1\"}");
             Assert.True(LauncherFunction.IsUpdateNodeInfo(out latest, true));
         }

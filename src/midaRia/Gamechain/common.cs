@@ -1,7 +1,8 @@
 /*
  * Shared pieces of the node library's auto-update: where the version file is fetched from and
- * kept, the version record, an MD5 file hash, a download into a file and a filtered unzip. The
- * version files and lcnode.dll live in the working directory, as the version classes expect.
+ * kept, the version record, an MD5 file hash, a download into a file and a filtered unzip.
+ * lcnode.dll and the auto-update's downloaded (.new) and saved version files live in the working
+ * directory; the version classes keep their saved file in the folder above the exe.
  */
 using System;
 using System.IO;
@@ -9,6 +10,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 
 namespace Gamechain
@@ -16,12 +18,15 @@ namespace Gamechain
     public static class common
     {
         /// <summary>
-        /// The version record of the game-chain presets' version file, whose BuildTime is a string,
-        /// plus the network id the node is started with.
+        /// The members of a version file that the auto-update uses. BuildTime is kept as a raw JSON
+        /// node, so a numeric one (game-chain presets) and a string one (NS presets) both parse.
         /// </summary>
-        public class NodeVersion : GalnoZo.NodeVersionNS
+        public class NodeVersion
         {
+            public JsonNode BuildTime { set; get; }
             public string NetworkID { set; get; }
+            public string NodeHash { set; get; }
+            public string DownloadURL { set; get; }
         }
 
         /// <summary>
