@@ -3,16 +3,19 @@
  * as Start is called) and shows a notice it has not seen before in a PopupNotice on the UI thread.
  * The id of the last notice seen is kept in LastNoticeId.txt under the user's roaming application
  * data folder for internalName, beside PopupNotice's own marker file, so that a notice is shown
- * once, also across runs once CheckSavedNoticeId has read the file back.
+ * once, also across runs once CheckSavedNoticeId has read the file back. A notice that the popup
+ * holds back ("don't show today") is forgotten again, so a later check shows it.
  *
  * The service request:
  *   GET {baseUri}/notices/current?applicationKey={applicationKey}&userKey={userKey}&language={language}
  * answers 200 with the JSON object {"id": "<id>", "url": "<notice page url>"} (the id may also
- * be a number), or 204 (or 404) when there is no current notice. Any other answer, a service that
- * is down, or a reply that cannot be read counts as no notice.
+ * be a number), or 204 (or 404) when there is no current notice. Any other answer, a reply
+ * without an id or a url, a service that is down, or a reply that cannot be read counts as no
+ * notice.
  *
- * Asking and deciding (CheckForNewNotice) name no WPF type; ShowNotice is the only method that
- * touches PopupNotice. The UI thread is the synchronization context the checker was created on.
+ * Asking and deciding (CheckForNewNotice, ForgetNotice) name no WPF type; ShowNotice is the only
+ * method that touches PopupNotice. The UI thread is the synchronization context the checker was
+ * created on.
  */
 using System;
 using System.IO;
@@ -115,13 +118,14 @@ namespace WebView2Utilities
                     using (JsonDocument doc = JsonDocument.Parse(body))
                     {
                         JsonElement root = doc.RootElement;
-                        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("id", out JsonElement id))
+                        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("id", out JsonElement id)
+                            || !root.TryGetProperty("url", out JsonElement url) || url.ValueKind != JsonValueKind.String)
                             return null;
 
                         notice = new Notice
                         {
                             Id = id.ValueKind == JsonValueKind.String ? id.GetString() : id.GetRawText(),
-                            Url = root.TryGetProperty("url", out JsonElement url) && url.ValueKind == JsonValueKind.String ? url.GetString() : null
+                            Url = url.GetString()
                         };
                     }
                 }
@@ -151,12 +155,29 @@ namespace WebView2Utilities
         }
 
         /// <summary>
-        /// Shows the notice page; runs on the UI thread.
+        /// Forgets a notice that was not shown, in the field and in LastNoticeId.txt, so that the
+        /// next check returns it again.
         /// </summary>
-        private void ShowNotice(Notice notice)
+        public void ForgetNotice(Notice notice)
+        {
+            if (notice.Id != _savedNoticeId)
+                return;
+            _savedNoticeId = null;
+            try
+            {
+                File.Delete(NoticeIdFilePath);
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Shows the notice page; runs on the UI thread. A notice the popup held back is forgotten.
+        /// </summary>
+        private async void ShowNotice(Notice notice)
         {
             var popup = new PopupNotice(_internalName);
-            _ = popup.ShowAsync(new PopupNotice.PopupOptions { NoticeUrl = notice.Url });
+            if (!await popup.ShowAsync(new PopupNotice.PopupOptions { NoticeUrl = notice.Url }))
+                ForgetNotice(notice);
         }
 
         public void Dispose()

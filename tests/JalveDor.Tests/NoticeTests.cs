@@ -82,15 +82,20 @@ namespace JalveDor.Tests
             next.CheckSavedNoticeId();
             Assert.Null(next.CheckForNewNotice());
             service.SetNotice("app", language, "n2", service.Url + "/page/2");
-            Assert.Equal("n2", next.CheckForNewNotice()?.Id);
+            NoticeChecker.Notice second = next.CheckForNewNotice();
             Assert.Equal("n2", File.ReadAllText(idFile));
+
+            // A notice the popup held back is not kept as seen: the next check returns it again.
+            next.ForgetNotice(second);
+            Assert.False(File.Exists(idFile));
+            Assert.Equal("n2", next.CheckForNewNotice()?.Id);
         }
 
         [Fact]
-        public void SilentOrDownServiceIsNoNotice()
+        public void NoticeWithoutUrlOrDownServiceIsNoNotice()
         {
             var service = new StandInNoticeService();
-            service.SetNotice("app", "ko", "k1", service.Url + "/page/k1");
+            service.SetNotice("app", "en", "k1", null);
             using (var checker = new NoticeChecker(internalName, service.Url, "app", "user", "en", 20))
             {
                 Assert.Null(checker.CheckForNewNotice());
