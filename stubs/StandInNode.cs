@@ -4,8 +4,9 @@
  * from what it keeps in memory and a test fills: accounts with their tx chains and inactive tx
  * lists, the genesis account, the round, the guests, and the state behind debug_gameChainCmd. Game
  * data and chat that are sent come back once on the next get, as callback records (type byte,
- * account, height, tx hash, data length, data), like the node's local loopback. An unknown
- * account, method or command answers a JSON-RPC error object.
+ * account, height, tx hash, data length, data), like the node's local loopback; with nothing
+ * queued the get answers a null Value. An unknown account, method or command answers a JSON-RPC
+ * error object.
  */
 using System;
 using System.Buffers.Binary;
@@ -306,6 +307,8 @@ namespace Stubs
 
         static string TakeRecords(List<byte[]> records)
         {
+            if (records.Count == 0)
+                return null;
             MemoryStream all = new MemoryStream();
             foreach (byte[] record in records)
             {

@@ -355,7 +355,7 @@ namespace midaRia
             }
 
             GameRoomInfo[] glist = new GameRoomInfo[maxNum];
-            System.Array.Copy(jarray, 0, glist, 0, maxNum);
+            System.Array.Copy(jarray, jarray.Length - maxNum, glist, 0, maxNum);
             return GameRoomListToJson(glist);
 
         }

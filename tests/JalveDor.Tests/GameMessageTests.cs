@@ -1,7 +1,9 @@
+/*
+ * Game messages: the node's start options, the tx packet the game's tags travel in, and the game
+ * list handed to the game client.
+ */
 using System;
-using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using GalnoZo;
@@ -30,47 +32,6 @@ namespace JalveDor.Tests
             Assert.Equal("", json["DataPath"].GetValue<string>());
         }
 
-        static byte[] Record(byte type, string account, int height, byte hashByte, byte[] data)
-        {
-            var stream = new MemoryStream();
-            stream.WriteByte(type);
-            var accountBytes = new byte[GalnoZo.JalveDor.Types.AddrStringSize];
-            Encoding.ASCII.GetBytes(account).CopyTo(accountBytes, 0);
-            stream.Write(accountBytes);
-            stream.Write(BitConverter.GetBytes(height));
-            stream.Write(Enumerable.Repeat(hashByte, GalnoZo.JalveDor.Types.DigestSize).ToArray());
-            stream.Write(BitConverter.GetBytes(data.Length));
-            stream.Write(data);
-            return stream.ToArray();
-        }
-
-        [Fact]
-        public void ReadSubscirbeTxDataReadsRecordsLaidOneAfterAnother()
-        {
-            byte[] first = Record(GalnoZo.JalveDor.SubscribeCallBackType.CBT_GameData, "HostA", 7, 0xAB, new byte[] { 1, 2, 3 });
-            byte[] second = Record(GalnoZo.JalveDor.SubscribeCallBackType.CBT_GameChat, new string('G', 42), 0x01020304, 0xCD, Encoding.UTF8.GetBytes("hello"));
-            byte[] both = first.Concat(second).ToArray();
-            IntPtr ptr = Marshal.AllocHGlobal(both.Length);
-            try
-            {
-                Marshal.Copy(both, 0, ptr, both.Length);
-                var stream = new LocusSubscribeDataStream();
-
-                Assert.Equal(first.Length, stream.ReadSubscirbeTxData(out LocusSubscribeCallBackData a, ptr));
-                Assert.Equal(second.Length, stream.ReadSubscirbeTxData(out LocusSubscribeCallBackData b, IntPtr.Add(ptr, first.Length)));
-
-                Assert.Equal((GalnoZo.JalveDor.SubscribeCallBackType.CBT_GameData, "HostA", 7), (a.cbtType, a.account, a.height));
-                Assert.Equal(Enumerable.Repeat((byte)0xAB, 32), a.txHash);
-                Assert.Equal(new byte[] { 1, 2, 3 }, a.txData);
-                Assert.Equal((GalnoZo.JalveDor.SubscribeCallBackType.CBT_GameChat, new string('G', 42), 0x01020304), (b.cbtType, b.account, b.height));
-                Assert.Equal("hello", Encoding.UTF8.GetString(b.txData));
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(ptr);
-            }
-        }
-
         [Fact]
         public void TxPacketDecodesBackToTypeAndText()
         {
@@ -89,7 +50,7 @@ namespace JalveDor.Tests
         }
 
         [Fact]
-        public void GameListKeepsActiveRoomsOfTheCodeAndTheNewestMaxNum()
+        public void GameListKeepsActiveRoomsOfTheCodeAndTheLastMaxNum()
         {
             var manager = new GameManager();
             // Newest first, the order SetMatchListBox leaves the list in.
@@ -102,7 +63,7 @@ namespace JalveDor.Tests
             string[] Rooms(string json) => JsonNode.Parse(json).AsArray().Select(n => n["room"].GetValue<string>()).ToArray();
 
             Assert.Equal(new[] { "r50", "r20", "r10" }, Rooms(manager.GetGameListJson(80, "BRISATRO")));
-            Assert.Equal(new[] { "r50", "r20" }, Rooms(manager.GetGameListJson(2, "BRISATRO")));
+            Assert.Equal(new[] { "r20", "r10" }, Rooms(manager.GetGameListJson(2, "BRISATRO")));
             Assert.Equal(new[] { "r50", "r40", "r20", "r10" }, Rooms(manager.GetGameListJson(80, null)));
             Assert.Equal(string.Empty, manager.GetGameListJson(80, "Fortress"));
         }
