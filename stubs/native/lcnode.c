@@ -22,18 +22,19 @@ typedef struct
 } Queue;
 
 static Queue game_data, game_chat;
-static int32_t height;
+static int32_t height = 70000; /* a running chain's height, past two bytes */
 static int update_count;
 static char tx_hash_hex[HASH_SIZE * 2 + 1];
 
-/* The host account: a 42-character Base58 string, the same for every record. */
+/* The host account: a 40-character Base58 string, the same for every record; the 42-byte field
+ * is NUL-padded after it. */
 static const char *host_account(void)
 {
     static const char alphabet[] = "123456789ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnopqrstuvwxyz";
     static char account[ACCOUNT_SIZE + 1];
     int i;
     if (account[0] == '\0')
-        for (i = 0; i < ACCOUNT_SIZE; i++)
+        for (i = 0; i < ACCOUNT_SIZE - 2; i++)
             account[i] = alphabet[(i * 37 + 11) % 58];
     return account;
 }

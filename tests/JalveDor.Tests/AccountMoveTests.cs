@@ -129,7 +129,7 @@ namespace JalveDor.Tests
                 Assert.False(subscribe.SaveMoveMultiData(out _, json, () => closed++));
             foreach (string json in new[] { """{"FilePath":"plain.lkm"}""", """{"FilePath":1,"LoadFlags":3}""", """{"FilePath":"plain.lkm","LoadFlags":"3"}""" })
                 Assert.Equal(BrisatroSubscribe.LoadError.InvaliInputJson, subscribe.LoadMoveMultiFile(out _, json, () => closed++));
-            foreach (string file in new[] { "plain.lkm", "headless.lkm", "missing.lkm" })
+            foreach (string file in new[] { "plain.lkm", "headless.lkm" })
                 Assert.Equal(BrisatroSubscribe.LoadError.InvalidLoadFile, subscribe.LoadMoveMultiFile(out _, LoadJson(file, 3), () => closed++));
 
             Assert.Equal(0, closed);

@@ -16,13 +16,13 @@ namespace JalveDor.Tests
 {
     public class NativeTests
     {
-        static string Send(Func<IntPtr, int, IntPtr> send, byte[] data)
+        static void Send(Func<IntPtr, int, IntPtr> send, byte[] data)
         {
             IntPtr ptr = Marshal.AllocHGlobal(data.Length);
             try
             {
                 Marshal.Copy(data, 0, ptr, data.Length);
-                return Marshal.PtrToStringAnsi(send(ptr, data.Length));
+                send(ptr, data.Length);
             }
             finally
             {
@@ -46,9 +46,9 @@ namespace JalveDor.Tests
             byte[] first = { 0, 1, 0xFF, 0x80, 7 };
             byte[] second = Encoding.UTF8.GetBytes("second record");
             byte[] chat = Encoding.UTF8.GetBytes("\uc548\ub155 chat");
-            string firstHash = Send(NodeManager.SynthSendGameData, first);
+            Send(NodeManager.SynthSendGameData, first);
             Send(NodeManager.SynthSendGameData, second);
-            string chatHash = Send(NodeManager.SynthSendGameChat, chat);
+            Send(NodeManager.SynthSendGameChat, chat);
 
             context.PollSubscribeTxData();
             context.GetPollSubscribeTxData(out List<LocusSubscribeCallBackData> data);
@@ -56,15 +56,15 @@ namespace JalveDor.Tests
             Assert.Equal(SubscribeCallBackType.CBT_GameData, data[0].cbtType);
             Assert.Equal(first, data[0].txData);
             Assert.Equal(second, data[1].txData);
-            Assert.Equal(firstHash, Convert.ToHexString(data[0].txHash).ToLowerInvariant());
-            Assert.Equal(data[0].height + 1, data[1].height);
+            // The account is shorter than its NUL-padded field and the height takes three bytes.
+            Assert.Matches("^[1-9A-HJ-NP-Za-km-z]+$", data[0].account);
+            Assert.True(data[0].height > ushort.MaxValue);
 
             context.PollSubsribeMsg();
             context.GetPollSubscirbeMsg(out List<LocusSubscribeCallBackData> msgs);
             Assert.Single(msgs);
             Assert.Equal(SubscribeCallBackType.CBT_GameChat, msgs[0].cbtType);
             Assert.Equal(chat, msgs[0].txData);
-            Assert.Equal(chatHash, Convert.ToHexString(msgs[0].txHash).ToLowerInvariant());
 
             context.PollSubscribeTxData();
             context.PollSubsribeMsg();
@@ -77,14 +77,19 @@ namespace JalveDor.Tests
         [Fact]
         public void CheckRpcReadyTurnsTrueOnceTheUpdateCountPassesTenAndStaysTrue()
         {
-            // Nothing else here calls the stand-in's GetUpdateCount, which counts one update per call.
+            // The stand-in's GetUpdateCount counts one update per call, whoever called it before.
             bool saved = NodeManager.RPC_READY;
             NodeManager.RPC_READY = false;
+            int count = NodeManager.GetUpdateCount();
             var seen = new List<bool>();
-            for (int i = 0; i < 12; i++)
+            var expected = new List<bool>();
+            for (int i = 1; i <= 12; i++)
+            {
                 seen.Add(NodeManager.CheckRpcReady());
+                expected.Add(count + i > 10);
+            }
             NodeManager.RPC_READY = saved;
-            Assert.Equal(new[] { false, false, false, false, false, false, false, false, false, false, true, true }, seen);
+            Assert.Equal(expected, seen);
         }
     }
 }

@@ -3,11 +3,9 @@
  * stand-in node, pumping LocusRpc.instance.process() as the app's timer does.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using GalnoZo;
@@ -41,12 +39,10 @@ namespace JalveDor.Tests
             base.Dispose();
         }
 
-        static readonly FieldInfo Calls = typeof(LocusRpc).GetField("m_calls", BindingFlags.NonPublic | BindingFlags.Instance);
-
         /// <summary>
-        /// Pumps as the app's timer does until no query waits for its reply any more; at most 5 s.
+        /// Pumps as the app's timer does until done holds; at most 5 s.
         /// </summary>
-        static void Pump()
+        static void Pump(Func<bool> done)
         {
             DateTime deadline = DateTime.Now.AddSeconds(5);
             do
@@ -54,7 +50,7 @@ namespace JalveDor.Tests
                 Thread.Sleep(5);
                 LocusRpc.instance.process();
             }
-            while (((ICollection)Calls.GetValue(LocusRpc.instance)).Count > 0 && DateTime.Now < deadline);
+            while (!done() && DateTime.Now < deadline);
         }
 
         [Fact]
@@ -63,13 +59,13 @@ namespace JalveDor.Tests
             BrisatroSubscribe subscribe = BrisatroSubscribe.instance;
             subscribe.RequestSubscribe();
             Assert.Equal(SubscribeState.REQUEST_SUBSCRIBE_CHANNEL, subscribe.GetSubscribeState());
-            Pump();
+            Pump(() => subscribe.GetSubscribeState() != SubscribeState.REQUEST_SUBSCRIBE_CHANNEL);
             Assert.Equal(SubscribeState.JOIN_SUBSCRIBE_CHAANNEL, subscribe.GetSubscribeState());
 
             subscribe.ResetStatus();
             subscribe.SetSAAccount("UNKNOWN_ACCOUNT");
             subscribe.RequestSubscribe();
-            Pump();
+            Pump(() => subscribe.GetSubscribeState() != SubscribeState.REQUEST_SUBSCRIBE_CHANNEL);
             Assert.Equal(SubscribeState.FAILED_SUBSCIRBE_CHANNEL, subscribe.GetSubscribeState());
         }
 
@@ -108,13 +104,22 @@ namespace JalveDor.Tests
             return datas.Select(data => Encoding.UTF8.GetString(data)).OrderBy(text => text, StringComparer.Ordinal).ToArray();
         }
 
+        /// <summary>
+        /// Pumps until the walk has handed over as many payloads as expected; sorted.
+        /// </summary>
+        static string[] PumpPayloads()
+        {
+            var taken = new List<string>();
+            Pump(() => { taken.AddRange(Taken()); return taken.Count >= Expected.Length; });
+            return taken.OrderBy(text => text, StringComparer.Ordinal).ToArray();
+        }
+
         [Fact]
         public void GetTxWalkGoesDownToTheGoalRoundAndHandsEachPayloadOnce()
         {
             FillChain();
             BrisatroSubscribe.instance.RequestOldTxs();
-            Pump();
-            Assert.Equal(Expected, Taken());
+            Assert.Equal(Expected, PumpPayloads());
             Assert.Empty(Taken());
         }
 
@@ -124,8 +129,7 @@ namespace JalveDor.Tests
             FillChain();
             m_node.HistoryLimit = 4;
             BrisatroSubscribe.instance.RequestOldAccountHistory();
-            Pump();
-            Assert.Equal(Expected, Taken());
+            Assert.Equal(Expected, PumpPayloads());
         }
     }
 }

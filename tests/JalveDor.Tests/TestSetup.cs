@@ -1,3 +1,7 @@
+/*
+ * Shared test setup: the test classes run one at a time, and InTempDirectory gives each test a
+ * fresh temp folder as its working directory.
+ */
 using System;
 using System.IO;
 using Xunit;

@@ -15,10 +15,13 @@ namespace JalveDor.Tests
     {
         readonly StandInWebHost host = new StandInWebHost();
 
+        // The URLs come from a settings file read by AppSettings.Load, as the app reads its own.
         public UsageLogTests()
         {
-            AppSettings.Current.UsageEventUrl = host.Url + "/log";
-            AppSettings.Current.NodeLogUploadUrl = host.Url + "/fileupload";
+            File.WriteAllText(AppSettings.FileName, "{\"UsageEventUrl\":\"" + host.Url + "/log\",\"NodeLogUploadUrl\":\"" + host.Url + "/fileupload\"}");
+            AppSettings loaded = AppSettings.Load(Path.GetFullPath(AppSettings.FileName));
+            AppSettings.Current.UsageEventUrl = loaded.UsageEventUrl;
+            AppSettings.Current.NodeLogUploadUrl = loaded.NodeLogUploadUrl;
         }
 
         public override void Dispose()
