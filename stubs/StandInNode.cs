@@ -55,6 +55,11 @@ namespace Stubs
         /// </summary>
         public int HistoryLimit = int.MaxValue;
         /// <summary>
+        /// A locus_getAccountHistory page whose top lies at or below this height comes back with
+        /// Txs null, as the node sometimes answers a page with an empty list.
+        /// </summary>
+        public int EmptyHistoryFrom = -1;
+        /// <summary>
         /// Waited after a request arrives and before it is answered.
         /// </summary>
         public int ReplyDelayMs;
@@ -222,7 +227,7 @@ namespace Stubs
                         {
                             txs.Add(chain[h].DeepClone());
                         }
-                        return new JsonObject { ["Txs"] = txs };
+                        return new JsonObject { ["Txs"] = height <= EmptyHistoryFrom ? null : txs };
                     }
                 case "locus_getInactiveTxList":
                     {

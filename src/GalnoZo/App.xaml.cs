@@ -274,8 +274,8 @@ namespace GalnoZo
                 return NODE_UPDATE_STATE.FORCE_UPDATE;
 
             // Only BaseTime decides the result; copies that differ in other fields still give
-            // NO_UPDATE.
-            if(m_latestNodeVersion.BaseTime != m_downloadNodeVersion.BaseTime)
+            // NO_UPDATE, and so does no downloaded copy (none succeeded yet, or it was saved).
+            if(m_downloadNodeVersion != null && m_latestNodeVersion.BaseTime != m_downloadNodeVersion.BaseTime)
             {
                 return NODE_UPDATE_STATE.SELECT_UPDATE;
             }
@@ -284,9 +284,9 @@ namespace GalnoZo
 
         public NODE_DLL_COMPARE GetNodeDllCompare()
         {
-            // An empty or null hash in the download never matches, even when the local hash is
-            // also empty because lcnode.dll is absent.
-            if (m_downloadNodeVersion.NodeHash == string.Empty || m_downloadNodeVersion.NodeHash == null)
+            // No downloaded copy, or an empty or null hash in it, never matches, even when the local
+            // hash is also empty because lcnode.dll is absent.
+            if (m_downloadNodeVersion?.NodeHash == string.Empty || m_downloadNodeVersion?.NodeHash == null)
             {
                 return NODE_DLL_COMPARE.NotEqual;
             }

@@ -204,7 +204,7 @@ namespace GalnoZo
             // names in their declared casing.
             string options = JsonSerializer.Serialize(logdata);
 
-            var content = new StringContent(options, Encoding.UTF8, "applicaiton/json");
+            var content = new StringContent(options, Encoding.UTF8, "application/json");
 
             using (HttpClient httpClient = new HttpClient())
             {

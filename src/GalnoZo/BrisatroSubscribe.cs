@@ -69,8 +69,9 @@ namespace GalnoZo
         const int COPY_FLAG_HOLDCHAIN = 2;
 
         /// <summary>
-        /// Account top chain height minus one, taken from GetAccountDetail, and -1 until then. The
-        /// gap-filling path steps it down by MAX_REQUEST_COUNT to continue a history walk.
+        /// Top height of the current history page: the account's top chain height minus one, taken
+        /// from GetAccountDetail, and -1 until then. A full page moves it down, and the gap-filling
+        /// path steps it down by MAX_REQUEST_COUNT to continue a history walk.
         /// </summary>
         int m_getLastTopHeight = -1;
         /// <summary>
@@ -196,6 +197,7 @@ namespace GalnoZo
                         m_goalRound = MAX_REQUEST_ROUND;
                         if ((m_requestRound - MAX_REQUEST_ROUND) > 4)
                             m_goalRound = m_requestRound - MAX_REQUEST_ROUND;
+                        getTxRound = 0; // a new walk starts with no round seen
 
                         // Inactive transactions are read before the height walk, and only
                         // TX_POST_DATA_SA entries add payloads here. On an error this step is
@@ -362,6 +364,7 @@ namespace GalnoZo
                             m_goalRound = MAX_REQUEST_ROUND;
                             if ((m_requestRound - MAX_REQUEST_ROUND) > 4)
                                 m_goalRound = m_requestRound - MAX_REQUEST_ROUND;
+                            getTxRound = 0; // a new walk starts with no round seen
 
                             LocusRpc.instance.GetInActivateTxList(m_account, (LocusRpc.LocusInActivateTxList inacivateTxList, int error, string errorMessage) =>
                             {                               
@@ -439,12 +442,13 @@ namespace GalnoZo
                 {
                     m_errCount = 0;
 
-                    if (txs != null)
-                    {
-                        //일단 count 만큼의 높이를 요청
-                        for (var i = 0; i < count; i++)
-                            failGetTxHeights.Add((topHeight - i));
+                    //일단 count 만큼의 높이를 요청
+                    for (var i = 0; i < count; i++)
+                        failGetTxHeights.Add((topHeight - i));
 
+                    // A reply without txs leaves every height to be fetched one by one.
+                    if (txs?.Txs != null)
+                    {
                         // failGetTxHeights starts with every expected height, topHeight down to
                         // topHeight-count+1. Each received transaction's height is removed
                         // whatever its type, leaving only the heights that are missing.
@@ -484,12 +488,13 @@ namespace GalnoZo
                 }
 
 
-                // A full page moves topHeight down by count and, if the goal round is not yet
-                // reached, fetches the next page of MAX_REQUEST_COUNT. No per-height calls are
-                // made in this case.
-                if (count == txs.Txs.Length)
+                // A full page moves topHeight and m_getLastTopHeight down by count and, if the
+                // goal round is not yet reached, fetches the next page of MAX_REQUEST_COUNT. No
+                // per-height calls are made in this case.
+                if (count == txs?.Txs?.Length)
                 {
                     topHeight -= count;
+                    m_getLastTopHeight = topHeight;
 
                     string message = string.Format("syncRound:{0} goalRound:{1} getTxRound:{2}", m_requestRound, m_goalRound, getTxRound);
                     LocusRpc.instance.writelog(message);

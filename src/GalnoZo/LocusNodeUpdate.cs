@@ -307,12 +307,11 @@ namespace GalnoZo
                 return NODE_UPDATE_STATE.FORCE_UPDATE;
             }
             //if no changed return false else true
-            if (m_latestNodeVersion.BaseTime != m_downloadNodeVersion.BaseTime)
+            if (m_downloadNodeVersion != null && m_latestNodeVersion.BaseTime != m_downloadNodeVersion.BaseTime)
             {
                 // Only BaseTime decides: saved 100 and downloaded 120 give SELECT_UPDATE, and
-                // equal values give NO_UPDATE, whatever BuildTime or NodeHash say. A downloaded
-                // record must be present, so call this after a successful download and before
-                // saving it.
+                // equal values give NO_UPDATE, whatever BuildTime or NodeHash say. With no
+                // downloaded record (none succeeded yet, or it was saved) it is NO_UPDATE.
                 return NODE_UPDATE_STATE.SELECT_UPDATE;
             }
             return NODE_UPDATE_STATE.NO_UPDATE;
@@ -324,9 +323,9 @@ namespace GalnoZo
         /// <returns></returns>
         public NODE_DLL_COMPARE GetNodeDllCompare()
         {
-            // Needs a downloaded record, like the method above. A missing or empty downloaded hash
-            // always counts as different.
-            if(m_downloadNodeVersion.NodeHash == string.Empty || m_downloadNodeVersion.NodeHash == null)
+            // A missing downloaded record, or a missing or empty downloaded hash, always counts as
+            // different.
+            if(m_downloadNodeVersion?.NodeHash == string.Empty || m_downloadNodeVersion?.NodeHash == null)
             {
                 return NODE_DLL_COMPARE.NotEqual;
             }
@@ -344,8 +343,8 @@ namespace GalnoZo
         {
             if (m_downloadNodeVersion == null)
                 return;
-            // The download becomes the saved record and its slot is cleared, so the compare
-            // methods need a new download before their next use.
+            // The download becomes the saved record and its slot is cleared, so until a new
+            // download the compare methods give NO_UPDATE and NotEqual.
             m_latestNodeVersion = m_downloadNodeVersion;
             m_downloadNodeVersion = null;
             // Written with default options, so keys keep their declared casing, and

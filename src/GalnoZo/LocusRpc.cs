@@ -562,7 +562,7 @@ namespace GalnoZo
             public int HomeShardID { get; set; }
             public int TotalShard { get; set; }
             public int NetworkID { get; set; }
-            public string? TotalHeigh { get; set; }
+            public string? TotalHeight { get; set; }
             public string? CTotalHeight { get; set; }
             public int IntraPeerCount { get; set; }
             public int  InterPeerCount { get; set; }

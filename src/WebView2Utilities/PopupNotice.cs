@@ -19,6 +19,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Interop;
+using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
@@ -336,14 +337,18 @@ namespace WebView2Utilities
                     catch { }
                 };
                 // The handler reads _popupWindow when the owner closes, so it closes the most
-                // recently shown popup. The popup does not keep the owner open.
+                // recently shown popup. The popup does not keep the owner open, and its own closing
+                // removes the handler, so the owner does not keep this instance alive.
                 if (options.Owner != null)
                 {
                     // 오너 창이 닫힐 때 팝업도 닫기
-                    options.Owner.Closed += (s, e) =>
+                    Window owner = options.Owner;
+                    EventHandler closeWithOwner = (s, e) =>
                     {
                         _popupWindow.Close();
                     };
+                    owner.Closed += closeWithOwner;
+                    _popupWindow.Closed += (s, e) => owner.Closed -= closeWithOwner;
                 }
 
                 // 팝업 창 표시
@@ -576,8 +581,13 @@ namespace WebView2Utilities
         /// <param name="options">팝업 옵션</param>
         public bool Show(PopupOptions? options = null)
         {
-            // Returns the same result as ShowAsync by blocking until that task completes.
-            return ShowAsync(options).GetAwaiter().GetResult();
+            // Returns the same result as ShowAsync. It waits in a nested dispatcher loop, so the
+            // awaits inside ShowAsync can resume on this (UI) thread.
+            Task<bool> show = ShowAsync(options);
+            DispatcherFrame frame = new DispatcherFrame();
+            show.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+            Dispatcher.PushFrame(frame);
+            return show.GetAwaiter().GetResult();
         }
 
         /// <summary>

@@ -298,7 +298,7 @@ namespace midaRia
                         {
                             if (networktime != 0)
                             {
-                                uint errorTime = m_mainWindow.get_last_network_time() - networktime;
+                                int errorTime = (int)(m_mainWindow.get_last_network_time() - networktime);
                                 if (errorTime == 0 || (errorTime / 600) < 1) // 지금 시간은 1시에 방을 생성했으나 1시 20분에 받은 메시지라면? 다시 지워 주는게 맞다
                                 {
                                     m_DicGameRoomInfo.Add(account, item);
@@ -398,7 +398,7 @@ namespace midaRia
                 GameRoomInfo info = new GameRoomInfo(item.Value);
                 if (info.networktime != 0 && info.code == gameCode)
                 {
-                    uint errorTime = m_mainWindow.get_last_network_time() - info.networktime;
+                    int errorTime = (int)(m_mainWindow.get_last_network_time() - info.networktime);
                     if (errorTime == 0 || (errorTime / 600) < 1) // 지금 시간은 1시에 방을 생성했으나 1시 20분에 받은 메시지라면? 다시 지워 주는게 맞다
                     {
                         string sState = "";
@@ -746,7 +746,7 @@ namespace midaRia
                 parent2 = parent1;
             }
 
-            string[] exe_paths = Directory.GetFiles(parent2, "*.exe", SearchOption.AllDirectories);
+            string[] exe_paths = Directory.GetFiles(parent2, "*.exe", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 });
             if (exe_paths == null || exe_paths.Length == 0) return false;
 
             for (int i = 0; i < exe_paths.Length; i++)
@@ -783,7 +783,7 @@ namespace midaRia
         {
             string procpath = Process.GetCurrentProcess().MainModule.FileName;
             if (args != null)
-                procpath = procpath + " " + args;
+                procpath = "\"" + procpath + "\" " + args;
 
             if (OperatingSystem.IsWindows())
             {
@@ -800,10 +800,13 @@ namespace midaRia
                         startupKey.SetValue(appName, procpath);
                         startupKey.Close();
                     }
+                    else
+                        startupKey.Close();
                 }
                 else
                 {
                     // remove startup
+                    startupKey.Close();
                     startupKey = Registry.CurrentUser.OpenSubKey(userRoot, true);
                     startupKey.DeleteValue(appName, false);
                     startupKey.Close();

@@ -1551,7 +1551,7 @@ namespace midaRia
                 m_payload.SetShardId(m_latestNodeStatus.ShardID);
                 m_payload.SetInterPeerCount(m_latestNodeStatus.InterPeerCount);
                 m_payload.SetIntraPeerCount(m_latestNodeStatus.IntraPeerCount);
-                m_payload.SetTotalHeight(m_latestNodeStatus.TotalHeigh);
+                m_payload.SetTotalHeight(m_latestNodeStatus.TotalHeight);
                 m_payload.SetRound(m_latestNodeStatus.Round);
                 m_payload.SetPruneRound(m_latestNodeStatus.PrunedRound);
                 m_payload.SetTotalShard(m_latestNodeStatus.TotalShard);
@@ -1988,8 +1988,8 @@ namespace midaRia
                             {
                                 if (m_processExcuteType == ProcessExcuteType.Default)
                                 {
-                                    this.m_get_latest_node_version.DownloadNewNodeVersionInfo();
-                                    if (this.m_get_latest_node_version.LatestNodeVerionUpdateError == NODE_VERSION_UPDATE_ERROR.NO_ERROR)
+                                    this.m_get_latest_node_version?.DownloadNewNodeVersionInfo();
+                                    if (this.m_get_latest_node_version?.LatestNodeVerionUpdateError == NODE_VERSION_UPDATE_ERROR.NO_ERROR)
                                     {
                                         var node_state = m_get_latest_node_version.CompareSavedVersionAndDownloadVerssion();
                                         if (node_state != NODE_UPDATE_STATE.NO_UPDATE)
@@ -2430,7 +2430,13 @@ namespace midaRia
             StreamWriter sw = null;
             for (int i = 0; i< 3; i++)
             {                
-                sw = new StreamWriter(path, true);
+                try
+                {
+                    sw = new StreamWriter(path, true);
+                }
+                catch (IOException)
+                {
+                }
                 if (sw != null)
                 {
                     break;
@@ -2834,7 +2840,7 @@ namespace midaRia
             {
                 return string.Empty;
             }
-            if (msg == null)
+            if (msg == null || msg.HostAccount == null)
             {
                 return string.Empty;
             }
@@ -2931,7 +2937,7 @@ namespace midaRia
 
             m_RpcLog.Post_StopGameChain(m_GameManager.m_HostAccount);
 
-            if (m_nodeDllCompare == NODE_DLL_COMPARE.Equal)
+            if (m_nodeDllCompare != NODE_DLL_COMPARE.Equal)
             {
                 NodeManager.CloseRpcMode();
                 getLog();

@@ -309,6 +309,8 @@ namespace midaRia
             // Successful replies are queued for ProcessRpcResults, but error paths in
             // requestGameChainRPC call the callback directly on the worker thread.
             reqRpc.recResult = true;
+            // Counted before the worker starts, so a second call right after this one sees it.
+            beginRpcCall(cmd);
             Thread t = new Thread(requestGameChainRPC);
             t.Start((Object)reqRpc);
             return true;
@@ -326,6 +328,7 @@ namespace midaRia
             if (noOverLap && isRpcCall(cmd))
                 return false;
 
+            beginRpcCall(cmd);
             requestGameChainRPC(new RequestRPC(cmd, param, callback));
             return true;
         }
@@ -390,9 +393,8 @@ namespace midaRia
             string requestJson;
             RequestRPC reqRpc = (RequestRPC)obj;
 
-            // Counted before serialization so that isRpcCall sees the call for its whole life,
-            // including the serialization error path.
-            beginRpcCall(reqRpc.cmd);
+            // The callers count the call (beginRpcCall) before this runs, so that isRpcCall sees
+            // it for its whole life, including the serialization error path.
             //RPC_INPUT
             RpcInput rpcInput = new RpcInput(reqRpc.cmd, reqRpc.param);
             try
@@ -420,14 +422,14 @@ namespace midaRia
             request.Accept = "application/json";
             request.Method = "POST";
 
-            using (var sw = new StreamWriter(request.GetRequestStream()))
+            try
             {
-                sw.Write(requestJson);
-                sw.Flush();
-                sw.Close();
-
-                try
+                using (var sw = new StreamWriter(request.GetRequestStream()))
                 {
+                    sw.Write(requestJson);
+                    sw.Flush();
+                    sw.Close();
+
                     using (var sr = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
                     {
                         string jsonResult = sr.ReadToEnd();
@@ -455,16 +457,16 @@ namespace midaRia
                     }
 
                 }
-                catch (Exception ex)
-                {
-                    // Network, HTTP-status and JSON failures all reach the callback here, on the
-                    // worker thread, whatever recResult is.
-                    if (reqRpc.fnResult != null)
-                        reqRpc.fnResult(null, ex.Message);
+            }
+            catch (Exception ex)
+            {
+                // Network, HTTP-status and JSON failures all reach the callback here, on the
+                // worker thread, whatever recResult is.
+                if (reqRpc.fnResult != null)
+                    reqRpc.fnResult(null, ex.Message);
 
-                    endRpcCall(reqRpc.cmd);
-                    return;
-                }
+                endRpcCall(reqRpc.cmd);
+                return;
             }
 
 
@@ -742,19 +744,20 @@ namespace midaRia
             request.ContentLength = buff.Length;
 
             // The request's own id is echoed back in error replies that are built here. The
-            // default is 10; a non-integer id makes TryGetValue set nId to 0.
+            // default is 10; a non-integer id makes TryGetValue set nId to 0, and a message that
+            // is not JSON, or whose id is not a value, gets its error with id 10.
             int nId = 10;
-            JsonNode rootObject = JsonNode.Parse(rpcRequest.message);
-            if (rootObject != null)
+            try
             {
-                JsonNode idObject = rootObject["id"];
-                if (idObject != null)
-                    idObject.AsValue().TryGetValue<int>(out nId);
-            }
+                JsonNode rootObject = JsonNode.Parse(rpcRequest.message);
+                if (rootObject != null)
+                {
+                    JsonNode idObject = rootObject["id"];
+                    if (idObject != null)
+                        idObject.AsValue().TryGetValue<int>(out nId);
+                }
 
-            using (var sw = new StreamWriter(request.GetRequestStream()))
-            {
-                try
+                using (var sw = new StreamWriter(request.GetRequestStream()))
                 {
                     sw.Write(rpcRequest.message);
                     sw.Flush();
@@ -784,12 +787,12 @@ namespace midaRia
                         sr.Close();
                     }
                 }
-                catch (System.Exception e)
-                {
-                    // Also catches the WebException that GetResponse throws for HTTP error
-                    // statuses.
-                    pushNodeRpcErrorResult(rpcRequest, nId, -32000, e.Message);
-                }
+            }
+            catch (System.Exception e)
+            {
+                // Also catches the WebException that GetResponse throws for HTTP error
+                // statuses.
+                pushNodeRpcErrorResult(rpcRequest, nId, -32000, e.Message);
             }
         }
 

@@ -41,6 +41,8 @@ namespace midaRia
 				if (imageSource == value) return;
 				imageSource = value;
 				FirePropertyChangedEvent("ImageSource");
+				// SelectedImageSource stands in for it while no selected image is set.
+				if (selectedImageSource == null) FirePropertyChangedEvent("SelectedImageSource");
 			}
 		}
 

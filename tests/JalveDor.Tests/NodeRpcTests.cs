@@ -110,7 +110,7 @@ namespace JalveDor.Tests
         }
 
         [Fact]
-        public void RawRpcReplyIsTakenOnceByItsIndexAndAMissingNodeGivesAnError()
+        public void RawRpcReplyIsTakenOnceByItsIndexAndAMissingNodeOrAMessageThatIsNotJsonGivesAnError()
         {
             m_node.Genesis = "GENESIS1";
             int index = NodeManager.PostNodeRPC("{\"jsonrpc\":\"2.0\",\"method\":\"locus_getGenesisAccount\",\"params\":[],\"id\":21}");
@@ -127,6 +127,10 @@ namespace JalveDor.Tests
             JsonNode error = JsonNode.Parse(NodeManager.TakeNodeRpcResult(index));
             Assert.Equal(22, (int)error["id"]);
             Assert.Equal(-32000, (int)error["error"]["code"]);
+
+            index = NodeManager.PostNodeRPC("not json");
+            WaitFor(() => Listed(index));
+            Assert.Equal(-32000, (int)JsonNode.Parse(NodeManager.TakeNodeRpcResult(index))["error"]["code"]);
         }
 
         [Fact]

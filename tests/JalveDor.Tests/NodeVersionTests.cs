@@ -58,6 +58,9 @@ namespace JalveDor.Tests
             Assert.Equal(NODE_UPDATE_STATE.FORCE_UPDATE, first.CompareSavedVersionAndDownloadVerssion());
             Assert.Equal(NODE_DLL_COMPARE.Equal, first.GetNodeDllCompare());
             first.SaveRecentltyDownloadVersionInfo();
+            // Saved, the download leaves nothing newer and no hash to match.
+            Assert.Equal(NODE_UPDATE_STATE.NO_UPDATE, first.CompareSavedVersionAndDownloadVerssion());
+            Assert.Equal(NODE_DLL_COMPARE.NotEqual, first.GetNodeDllCompare());
             Assert.Equal(text, first.GetBuildTime());
             Assert.Equal("sa2", first.GetGameSubscribeAccount());
 

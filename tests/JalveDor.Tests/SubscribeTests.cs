@@ -107,10 +107,10 @@ namespace JalveDor.Tests
         /// <summary>
         /// Pumps until the walk has handed over as many payloads as expected; sorted.
         /// </summary>
-        static string[] PumpPayloads()
+        static string[] PumpPayloads(int count = 4)
         {
             var taken = new List<string>();
-            Pump(() => { taken.AddRange(Taken()); return taken.Count >= Expected.Length; });
+            Pump(() => { taken.AddRange(Taken()); return taken.Count >= count; });
             return taken.OrderBy(text => text, StringComparer.Ordinal).ToArray();
         }
 
@@ -121,6 +121,11 @@ namespace JalveDor.Tests
             BrisatroSubscribe.instance.RequestOldTxs();
             Assert.Equal(Expected, PumpPayloads());
             Assert.Empty(Taken());
+
+            // A second walk, once the first one's 23 calls are answered, goes down as far again.
+            Pump(() => m_node.Answered == 23);
+            BrisatroSubscribe.instance.RequestOldTxs();
+            Assert.Equal(Expected, PumpPayloads());
         }
 
         [Fact]
@@ -130,6 +135,20 @@ namespace JalveDor.Tests
             m_node.HistoryLimit = 4;
             BrisatroSubscribe.instance.RequestOldAccountHistory();
             Assert.Equal(Expected, PumpPayloads());
+        }
+
+        /// <summary>
+        /// Round 8 sets the goal at round 5: a full page from 25, then pages without txs, whose
+        /// heights are fetched one by one before the walk goes on below them.
+        /// </summary>
+        [Fact]
+        public void HistoryWalkFetchesTheHeightsOfAnEmptyPageAfterAFullOneAndGoesOnBelow()
+        {
+            FillChain();
+            m_node.Round = 8;
+            m_node.EmptyHistoryFrom = 15;
+            BrisatroSubscribe.instance.RequestOldAccountHistory();
+            Assert.Equal(new[] { "a12", "a20", "a3", "i1", "i2" }, PumpPayloads(5));
         }
     }
 }

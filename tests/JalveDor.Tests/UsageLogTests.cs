@@ -37,6 +37,7 @@ namespace JalveDor.Tests
             Assert.True(host.WaitForPosts(count, 5000));
             StandInWebHost.ReceivedPost post = host.Posts[count - 1];
             Assert.Equal("/log", post.Path);
+            Assert.StartsWith("application/json", post.ContentType);
             return JsonDocument.Parse(post.Text).RootElement;
         }
 
