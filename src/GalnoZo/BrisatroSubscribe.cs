@@ -40,8 +40,7 @@ namespace GalnoZo
         
         
         /// <summary>
-        /// Batch size for later batches and history pages; the first call of each walk passes 10
-        /// directly.
+        /// Batch size of every GetTx batch and history page.
         /// </summary>
         const int MAX_REQUEST_COUNT = 10;
         /// <summary>
@@ -248,7 +247,7 @@ namespace GalnoZo
                                     LocusRpc.instance.writelog(message);
 
 
-                                    requestTxs(m_getLastTopHeight, 10);
+                                    requestTxs(m_getLastTopHeight, MAX_REQUEST_COUNT);
                                 }
                             );
                         });
@@ -407,7 +406,7 @@ namespace GalnoZo
                                         // The first page covers ten heights below the top;
                                         // requestAccountHistory shortens it near the bottom of the
                                         // chain.
-                                        requestAccountHistory(m_getLastTopHeight, 10);
+                                        requestAccountHistory(m_getLastTopHeight, MAX_REQUEST_COUNT);
                                     }
                                 );
                             });

@@ -368,7 +368,7 @@ namespace GalnoZo
                 exeDir = currPath.Substring(0,last_index);
             }
 
-            string currDB_path = exeDir + @"\test_db";
+            string currDB_path = exeDir + @"\" + NODE_DB_PATH;
             System.IO.DirectoryInfo curr_db_directory = new System.IO.DirectoryInfo(currDB_path);
             if (!curr_db_directory.Exists)
             {

@@ -133,7 +133,7 @@ namespace midaRia
 
                     string jsonString = JsonSerializer.Serialize(info, typeof(GameRoomInfo));
 
-                    txmsg = EncodeTxPacket(Encoding.UTF8.GetBytes(jsonString), 1);
+                    txmsg = EncodeTxPacket(Encoding.UTF8.GetBytes(jsonString), TagMsgType.room);
                 }
                 else
                 {
@@ -160,7 +160,7 @@ namespace midaRia
 
                 string jsonString = jsonNode.ToJsonString();
 
-                return EncodeTxPacket(Encoding.UTF8.GetBytes(jsonString), 1);
+                return EncodeTxPacket(Encoding.UTF8.GetBytes(jsonString), TagMsgType.room);
 
             }
             catch (System.Exception ex)
@@ -192,9 +192,9 @@ namespace midaRia
                                 byte id = packet[0];
                                 string msg = Encoding.UTF8.GetString(packet, 1, packet.Length - 1);
                                 // ID가 0 이면 로컬 브로드케스트 때문에  self loopback 메시지 
-                                if (id != 0) listMsg.Add(msg);
+                                if (id != TagMsgType.subscribe) listMsg.Add(msg);
 
-                                if (id == (byte)1)
+                                if (id == TagMsgType.room)
                                 {
                                     try
                                     {
@@ -562,7 +562,7 @@ namespace midaRia
             return false;
         }
 
-        public static byte[] EncodeTxPacket(byte[] packet, byte msg_type = 2)
+        public static byte[] EncodeTxPacket(byte[] packet, byte msg_type = TagMsgType.chat)
         {
             Console.WriteLine("압축전 문자열 바이트: {0}", packet.Length);
 

@@ -1213,8 +1213,8 @@ namespace midaRia
 
 
 
-            m_RecvSharedMemory.Add(9237, new SharedMemory(mShareMemorySize, string.Format("{0}_RecvLocusShadredMemory", 9237)));
-            m_SendSharedMemory.Add(9237, new SharedMemory(mShareMemorySize, string.Format("{0}_SendLocusShadredMemory", 9237)));
+            m_RecvSharedMemory.Add(Option.DEV_SERVER_PORT, new SharedMemory(mShareMemorySize, string.Format("{0}_RecvLocusShadredMemory", Option.DEV_SERVER_PORT)));
+            m_SendSharedMemory.Add(Option.DEV_SERVER_PORT, new SharedMemory(mShareMemorySize, string.Format("{0}_SendLocusShadredMemory", Option.DEV_SERVER_PORT)));
 
             m_GameManager.m_mainWindow = this;
             this.metroButton_StartNode.Visibility = System.Windows.Visibility.Hidden;
