@@ -725,7 +725,7 @@ namespace GalnoZo
             string outputDir = Path.Combine(moveDir, string.Format("move_{0:yyyy-MM-dd-HH-mm-ss}{1}", DateTime.Now, ".lkm"));
             
             onCloseNode(); //지금 까지의 데이터 백업을 위해 잠시 종료
-            bool result = SaveMoveAccountData(outputDir, (string)generateHash, (string)hostAddr, holdChainAddress, appPath);
+            bool result = SaveMoveAccountData(outputDir, generateHash, hostAddr, holdChainAddress, appPath);
             if (result == true)
             {
                 // On success the folder is opened and outFileName carries the full file path; on

@@ -360,7 +360,6 @@ namespace GalnoZo
             // 현재 디렉토리에 존재하는 디비를 삭제
             string currPath = Process.GetCurrentProcess().MainModule.FileName;
             string exeDir = string.Empty;
-            string exePath = string.Empty;
             int last_index = 0;
             last_index = currPath.LastIndexOf("\\");
             if (last_index > 0)
@@ -392,7 +391,6 @@ namespace GalnoZo
         public void DeleteHostAccountFiles()
         {
             string exeDir = string.Empty;
-            string exePath = string.Empty;
             int last_index = 0;
             List<string> paths = new List<string>();
            

@@ -319,7 +319,6 @@ namespace GalnoZo
         {
             string modulePath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
             string sGameBinPath = string.Empty;
-            string sSaveVersionPath = string.Empty;
             int index = 0;
             // Cuts the file name off at the last backslash. If no backslash is found after the
             // first character, the folder stays empty and the path becomes "\test_db".
@@ -350,7 +349,6 @@ namespace GalnoZo
         {
             string modulePath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
             string sGameBinPath = string.Empty;
-            string sSaveVersionPath = string.Empty;
             int index = 0;
 
             List<string> paths = new List<string>();
@@ -522,7 +520,7 @@ namespace GalnoZo
 
             for (int i = 0; i < dataPacket.Length; i++)
             {
-                dataPacket[i] = (byte)Convert.ToByte(hex.Substring(i * 2, 2), 16);
+                dataPacket[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
             }
 
             return dataPacket;

@@ -1424,12 +1424,9 @@ namespace midaRia
 
         void OnNodeResourceUsage(JalveDor.ResourceUsage usage)
         {
-            long memory = usage.memory;
-            long storage = usage.storage;
-            
             this.setCpuUsage(usage.cpu);
-            this.setMemoryUsage(memory);
-            this.setStorageUsage(storage);
+            this.setMemoryUsage(usage.memory);
+            this.setStorageUsage(usage.storage);
         }
 
         DateTime m_nodeStartTimeUTC;
@@ -1567,8 +1564,6 @@ namespace midaRia
                     return;
                 }
 
-                int txChainHeight = accountDetail.TxChainHeight;
-                int previoustxChainHeight = m_previousHostDetail.TxChainHeight;
                 m_previousHostDetail = accountDetail;
             });
 
@@ -1608,15 +1603,14 @@ namespace midaRia
 
         void setStorageUsage(double value)
         {
-            double converted = (double)value;
             String displayText = String.Empty;
             if (value >= 1073741824d)
             {
-                displayText = String.Format("Storage: {0:0.0}GB", converted / 1073741824d);
+                displayText = String.Format("Storage: {0:0.0}GB", value / 1073741824d);
             }
             else
             {
-                displayText = String.Format("Storage: {0:0.0}MB", converted / 1048576d);
+                displayText = String.Format("Storage: {0:0.0}MB", value / 1048576d);
             }
             this.label_storageUsage.Text = displayText;
         }

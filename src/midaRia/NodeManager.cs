@@ -112,7 +112,6 @@ namespace midaRia
             RPC_MODE = false;
 
             //if using rpc call, wait to get reply
-            int waitloop = 0;
             // Polls up to 100 times with a 50 ms sleep, so it waits at most about 5 seconds and
             // then goes on even if calls are still running.
             for (int i = 0; i < 100; ++i)
@@ -120,7 +119,6 @@ namespace midaRia
                 if (getRpcCalls() == 0)
                     break;
                 Thread.Sleep(50);
-                waitloop++;
             }
 
             //force to clear results in rpc merge process
@@ -312,7 +310,7 @@ namespace midaRia
             // Counted before the worker starts, so a second call right after this one sees it.
             beginRpcCall(cmd);
             Thread t = new Thread(requestGameChainRPC);
-            t.Start((Object)reqRpc);
+            t.Start(reqRpc);
             return true;
         }
 
@@ -540,7 +538,7 @@ namespace midaRia
             NodeRpc_request rpcRequest = new NodeRpc_request(NodeRpcIndex++, message, pushNodeRpcResult);
 
             Thread t = new Thread(CallNodeRPC);
-            t.Start((Object)rpcRequest);
+            t.Start(rpcRequest);
             return rpcRequest.index;
         }
 
@@ -550,7 +548,7 @@ namespace midaRia
             NodeRpc_request rpcRequest = new NodeRpc_request(NodeRpcIndex++, message, insertInternalNodeRpcResultQueue);
 
             Thread t = new Thread(CallNodeRPC);
-            t.Start((Object)rpcRequest);
+            t.Start(rpcRequest);
             return rpcRequest.index;
         }
 
@@ -698,8 +696,7 @@ namespace midaRia
         private static int retireNodeRpcResults()
         {
             DateTime currTime = DateTime.Now;
-            DateTime lkTime = NodeManager.lastRetireTime;
-            var span = currTime - lkTime;
+            var span = currTime - lastRetireTime;
 
             // A scan starts only after at least 180 seconds have passed since lastRetireTime.
             if (span.TotalSeconds < nodeRpcResultRetireTime)
@@ -770,8 +767,7 @@ namespace midaRia
                         // malformed JSON throws and yields -32000.
                         JsonNode parsedResult = JsonNode.Parse(jsonResult);
 
-                        object resultValue = parsedResult;
-                        if (resultValue != null)
+                        if (parsedResult != null)
                         {
                             // Passes the full reply text, including any JSON-RPC error object the
                             // node sent.
