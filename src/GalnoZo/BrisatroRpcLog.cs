@@ -202,9 +202,9 @@ namespace GalnoZo
         {
             // Serialized with default options rather than AppJson.Options, which keeps property
             // names in their declared casing.
-            string options = JsonSerializer.Serialize(logdata);
+            string json = JsonSerializer.Serialize(logdata);
 
-            var content = new StringContent(options, Encoding.UTF8, "application/json");
+            var content = new StringContent(json, Encoding.UTF8, "application/json");
 
             using (HttpClient httpClient = new HttpClient())
             {

@@ -207,7 +207,7 @@ namespace GalnoZo
         }
         /// <summary>
         /// node_latest_version.json 정보 다운로드 요청  / 스레드 실행중에는 재요청하지 않는다 
-        /// जसोन 파일 정보 얻기.
+        /// json 파일 정보 얻기.
         /// </summary>
         public void DownloadNewNodeVersionInfo()
         {
@@ -243,10 +243,10 @@ namespace GalnoZo
                     }
 
                     // Encoding.Default is UTF-8 on .NET 6, so the body is decoded as UTF-8.
-                    string process = System.Text.Encoding.Default.GetString(task.Result);
+                    string strJson = System.Text.Encoding.Default.GetString(task.Result);
                     try
                     {
-                        m_downloadNodeVersion = JsonSerializer.Deserialize<NodeVersion>(process, GalnoZo.AppJson.Options);
+                        m_downloadNodeVersion = JsonSerializer.Deserialize<NodeVersion>(strJson, GalnoZo.AppJson.Options);
                     }
                     catch(NotSupportedException)
                     {

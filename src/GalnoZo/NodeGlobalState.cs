@@ -234,10 +234,10 @@ namespace GalnoZo
             if (owner.WaitForCanProposeTx())
                 return;
 
-            var val = BrisatroSubscribe.instance.GetSubscribeState();
+            var subscribeState = BrisatroSubscribe.instance.GetSubscribeState();
             // Only a disabled subscription is requested here; the pending, joined and failed
             // states are handled by the branches below.
-            if (val == SubscribeState.DISABLE_SUBSCIRBE)
+            if (subscribeState == SubscribeState.DISABLE_SUBSCIRBE)
             {
                 BrisatroSubscribe.instance.RequestSubscribe();
             }
@@ -266,7 +266,7 @@ namespace GalnoZo
                 return;
             }
 
-            if (val == SubscribeState.JOIN_SUBSCRIBE_CHAANNEL)
+            if (subscribeState == SubscribeState.JOIN_SUBSCRIBE_CHAANNEL)
             {                
                 if (sync_game_playable_state == MainWindow.SyncGamePlayableState.PostSytnAccountMsg)
                 {
@@ -276,7 +276,7 @@ namespace GalnoZo
                 }
             }
 
-            else if (val == SubscribeState.FAILED_SUBSCIRBE_CHANNEL)
+            else if (subscribeState == SubscribeState.FAILED_SUBSCIRBE_CHANNEL)
             {
                 if (NodeManager.GetNodeState() < 2)
                 {

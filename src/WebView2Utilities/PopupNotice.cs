@@ -402,8 +402,8 @@ namespace WebView2Utilities
 
                     // The spinner page is shown at once while the real content is still loading.
                     // The loading message is inserted into its markup as given.
-                    var htmlContent2 = GetLoadingAnimationHtml(options.LoadingMessage);
-                    _webView.CoreWebView2.NavigateToString(htmlContent2);
+                    var loadingHtml = GetLoadingAnimationHtml(options.LoadingMessage);
+                    _webView.CoreWebView2.NavigateToString(loadingHtml);
 
                     // 팝업 메시지톤 핸들러 설정
                     _webView.CoreWebView2.WebMessageReceived += (sender, e) =>
@@ -512,7 +512,7 @@ namespace WebView2Utilities
                         _loadingText.Text = options.ErrorMessage;
 
                         // 예외 메시지 표시
-                        var errorMessage2 = new TextBlock
+                        var errorMessage = new TextBlock
                         {
                             Text = $"{options.ErrorMessage}" + "\n" + errWebView.Message,
                             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
@@ -524,15 +524,15 @@ namespace WebView2Utilities
                         };
 
                         // 닫기 버튼 추가
-                        var errGrid2 = new Grid();
-                        errGrid2.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                        errGrid2.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                        errGrid2.RowDefinitions.Add(new RowDefinition { Height = new GridLength(80) });
+                        var errGrid = new Grid();
+                        errGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+                        errGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                        errGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(80) });
 
-                        Grid.SetRow(errorMessage2, 0);
-                        errGrid2.Children.Add(errorMessage2);
+                        Grid.SetRow(errorMessage, 0);
+                        errGrid.Children.Add(errorMessage);
 
-                        var closeButton2 = new Button
+                        var closeButton = new Button
                         {
                             Content = "Close",
                             Width = 100,
@@ -542,16 +542,16 @@ namespace WebView2Utilities
                             VerticalAlignment = System.Windows.VerticalAlignment.Bottom
                         };
 
-                        closeButton2.Click += (s, e) =>
+                        closeButton.Click += (s, e) =>
                         {
                             _popupWindow.Close();
                         };
 
-                        Grid.SetRow(closeButton2, 1);
-                        errGrid2.Children.Add(closeButton2);
+                        Grid.SetRow(closeButton, 1);
+                        errGrid.Children.Add(closeButton);
 
                         mainGrid.Children.Clear();
-                        mainGrid.Children.Add(errGrid2);
+                        mainGrid.Children.Add(errGrid);
                     }
                     else
                     {

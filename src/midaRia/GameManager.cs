@@ -510,10 +510,10 @@ namespace midaRia
 
         public bool JoinGame(string gameCode, string playerName, int joinType)
         {
-            GameRoomInfo info1 = FindGameRoom(gameCode, joinType, 1);
-            if (info1 != null)
+            GameRoomInfo info = FindGameRoom(gameCode, joinType, 1);
+            if (info != null)
             {
-                LauchGameClient(gameCode, playerName, info1);
+                LauchGameClient(gameCode, playerName, info);
                 return true;
             }
 

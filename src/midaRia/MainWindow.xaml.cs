@@ -2680,13 +2680,13 @@ namespace midaRia
                         return;
                     }
 
-                    bool syncInComplte = false;
+                    bool syncComplete = false;
                     if (status.SyncState == "NODE_STATE_SYNC_COMPLETE" || status.SyncState == "NODE_STATE_STABLE")
                     {
-                        syncInComplte = true;
+                        syncComplete = true;
                     }
 
-                    if (syncInComplte == false)
+                    if (syncComplete == false)
                     {
                         changeRpcState(RpcState.Wait, 3);
                         return;
@@ -3056,9 +3056,9 @@ namespace midaRia
 
         private void listView_Match_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            var aa = sender as System.Windows.Controls.ListView;
+            var listView = sender as System.Windows.Controls.ListView;
 
-            m_SelectedGameRoomInfo = aa.SelectedItem as GameManager.GameRoomInfo;
+            m_SelectedGameRoomInfo = listView.SelectedItem as GameManager.GameRoomInfo;
          
             SetMatchTextBox(m_SelectedGameRoomInfo);
             UpdateJoinGameButton();
