@@ -40,7 +40,7 @@ namespace GalnoZo
         
         
         /// <summary>
-        /// Batch size of every GetTx batch and history page.
+        /// Size of each batch of the GetTx walk and of each history page.
         /// </summary>
         const int MAX_REQUEST_COUNT = 10;
         /// <summary>

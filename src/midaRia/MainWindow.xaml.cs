@@ -1588,15 +1588,14 @@ namespace midaRia
 
         void setMemoryUsage(long value)
         {
-            double converted = (double)value;
             String displayText = String.Empty;
             if (value >= 1073741824L)
             {
-                displayText = String.Format("Memory: {0:0.0}GB", converted / 1073741824d);
+                displayText = String.Format("Memory: {0:0.0}GB", value / 1073741824d);
             }
             else
             {
-                displayText = String.Format("Memory: {0:0.0}MB", converted / 1048576d);
+                displayText = String.Format("Memory: {0:0.0}MB", value / 1048576d);
             }
             this.label_memoryUsage.Text = displayText;
         }
